@@ -19,7 +19,6 @@ public class InstallerTests : IDisposable {
 
   public InstallerTests() {
     Directory.CreateDirectory(folder);
-    File.Delete(game + ".original.bak");
   }
 
   public void Dispose() {

@@ -212,11 +212,11 @@ internal static class Installer {
           throw new InvalidDataException("تعذّر التحقق من ملفات التعريب.");
         }
       }
-      using (var output_stream = new FileStream(
+      using (var outputStream = new FileStream(
           output, FileMode.CreateNew)) {
-        output_stream.Write(prefix, 0, prefix.Length);
+        outputStream.Write(prefix, 0, prefix.Length);
         payload.Position = 0;
-        payload.CopyTo(output_stream);
+        payload.CopyTo(outputStream);
       }
     }
   }

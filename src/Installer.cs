@@ -202,7 +202,7 @@ internal static class Installer {
         archive.CreateEntry(Marker);
       }
       // The archive is reopened read-only because the update archive writes its final directory
-      // only on dispose. The leaveOpen at 164 keeps payload alive for this.
+      // only on dispose. Its leaveOpen keeps payload alive for this.
       payload.Position = 0;
       using (var archive = new ZipArchive(payload, ZipArchiveMode.Read, true)) {
         if (archive.GetEntry("main.lua") == null ||
